@@ -1,0 +1,27 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.IO.Compression;
+using System.IO.MemoryMappedFiles;
+using System.IO.Ports;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using HidSharp;
+using Zalsalio.DeviceNative;
+using Microsoft.Win32;
+
+namespace Zalsalio.WheelLeds
+{
+    /// <summary>
+    /// A detected wheel; Open is called only when light output is wanted, so detection itself opens
+    /// nothing.
+    /// </summary>
+    internal sealed record WheelCandidate(string DeviceId, BackendModel Model, Func<IWheelOutput> Open)
+    {
+        /// <summary>
+        /// Embeds the model's own public view alongside the device id.
+        /// </summary>
+        public object Public => new { id = DeviceId, modelId = Model.ModelId, model = Model.Name, channels = Model.ChannelCount, wheel = Model.Public };
+    }
+}
