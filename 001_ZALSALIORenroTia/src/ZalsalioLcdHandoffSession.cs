@@ -3,6 +3,24 @@ using System.Collections.Generic;
 
 namespace ZALSALIO.RenroTia
 {
+  /// <summary>A screen that a lease can take over; the bridge's Target wraps a SimHub display device.</summary>
+  internal interface IZalsalioLcdHandoffTarget
+  {
+    Guid DeviceInstanceId { get; }
+    string ScreenId { get; }
+    bool ParentEnabled { get; }
+    bool IsCurrent { get; }
+    bool Enabled { get; set; }
+    bool Released { get; }
+  }
+
+  /// <summary>A screen that can show a published dashboard; StartDashboard returns the action that undoes it.</summary>
+  internal interface IZalsalioDashboardRenderTarget
+  {
+    bool DashboardRendering { get; }
+    Action StartDashboard(string canvasId, int rotation, bool mirrorHorizontal, bool mirrorVertical);
+  }
+
   internal sealed class ZalsalioLcdHandoffSession
   {
     IZalsalioLcdHandoffTarget target;
