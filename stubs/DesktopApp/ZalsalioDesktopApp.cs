@@ -1,5 +1,6 @@
 // Stand-in for the ZALSALIO RenroTia desktop app, a separate program the connector plugin talks to.
-// It listens on the loopback address only, checks the connector token against the binding file,
+// It listens on the loopback address only, pairs by writing a new token to the binding file when
+// there is none (the file the plugin reads), checks the connector token against that file,
 // serves the connector document of a file, and answers the displays report with the leases of a
 // file, granted by this process for the next 30 seconds. It is not the desktop app.
 using System;
@@ -40,6 +41,11 @@ namespace ZALSALIO.RenroTia.Stubs
             this.documentFile = documentFile;
             this.leasesFile = leasesFile;
             this.bindingFile = bindingFile;
+            if (!File.Exists(bindingFile))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(bindingFile)));
+                File.WriteAllText(bindingFile, Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N"));
+            }
             listener.Prefixes.Add(Origin);
             listener.Start();
             Task.Run(() => Serve());

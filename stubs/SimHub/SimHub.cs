@@ -41,9 +41,9 @@ namespace SimHub.Plugins
     /// <summary>Holds the plugins the host has created; a plugin finds another one by its type.</summary>
     public class PluginManager
     {
-        public PluginManager(IEnumerable<object> plugins) { Plugins = plugins.ToList(); }
-        public IList<object> Plugins { get; private set; }
-        public T GetPlugin<T>() where T : class { return Plugins.OfType<T>().FirstOrDefault(); }
+        readonly List<object> plugins;
+        public PluginManager(IEnumerable<object> plugins) { this.plugins = plugins.ToList(); }
+        public T GetPlugin<T>() where T : class { return plugins.OfType<T>().FirstOrDefault(); }
     }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -33,15 +33,15 @@ namespace ZALSALIO.RenroTia.Tests
         [Fact]
         public void RetiredManagedWrappersAreRemovedAndOthersLeftAlone()
         {
-            Assert.Null(ZalsalioDashboardWrapperPublisher.Publish(Document(Canvas("main"), Canvas("pit"))));
+            Assert.Null(ZalsalioDashboardWrapperPublisher.Publish(Document(Canvas("main"), Canvas("pit"), Canvas("off"))));
             Directory.CreateDirectory(Path.Combine(Root, "ZALSALIO RenroTia - mine"));
             Directory.CreateDirectory(Path.Combine(Root, "ZALSALIO Racing Wall - old"));
             File.WriteAllText(Path.Combine(Root, "ZALSALIO Racing Wall - old", ".zalsalio-managed-wrapper"), "old");
 
             Assert.Null(ZalsalioDashboardWrapperPublisher.Publish(Document(
-                Canvas("main", J(",'target':{'type':'simhub-wrapper','slug':'main-two'}")), Canvas("pit", J(",'enabled':false")))));
+                Canvas("main"), Canvas("pit", J(",'target':{'type':'simhub-wrapper','slug':'pit-two'}")), Canvas("off", J(",'enabled':false")))));
 
-            Assert.Equal(new[] { "ZALSALIO RenroTia - main-two", "ZALSALIO RenroTia - main-two [mirror-h]", "ZALSALIO RenroTia - main-two [mirror-hv]", "ZALSALIO RenroTia - main-two [mirror-v]", "ZALSALIO RenroTia - mine" }, Wrappers());
+            Assert.Equal(WrappersOf("main").Concat(new[] { "ZALSALIO RenroTia - mine" }).Concat(WrappersOf("pit-two")), Wrappers());
         }
 
         [Fact]
