@@ -29,6 +29,7 @@ namespace SimHubHost
             screen.Settings.BitmapDisplayInstance = new BitmapDisplayInstance { DisplayWidth = 800, DisplayHeight = 480 };
             var manager = new PluginManager(new object[] { new GraphicalDashPlugin(), new DevicesPlugin(new CompositeDeviceInstance("Wheel screen", screen)) }.Concat(plugins));
 
+            var application = new Application();
             var tabs = new TabControl();
             foreach (IPlugin plugin in plugins)
             {
@@ -42,7 +43,7 @@ namespace SimHubHost
             }
             var window = new Window { Title = "SimHub stand-in", Width = 640, Height = 480, Content = tabs };
             window.Closed += delegate { foreach (IPlugin plugin in plugins) plugin.End(manager); };
-            new Application().Run(window);
+            application.Run(window);
         }
     }
 }
