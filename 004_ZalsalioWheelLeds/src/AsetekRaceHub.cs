@@ -184,16 +184,16 @@ internal static class AsetekRaceHubProtocol
     }
 
     /// <summary>
-    /// Maps hub failure reasons onto the wheel failure categories. Input errors count as protocol
+    /// Maps hub failure reasons onto the wheel failure categories. Frame errors count as protocol
     /// errors, and any unlisted reason falls back to connection.
     /// </summary>
     internal static WheelFailure TranslateFailure(RaceHubFailure error) =>
         new(error.Reason switch
         {
             RaceHubFailureReason.Busy => "busy",
-            RaceHubFailureReason.Selection => "selection",
-            RaceHubFailureReason.Connection => "connection",
-            RaceHubFailureReason.Protocol or RaceHubFailureReason.Input => "protocol",
+            RaceHubFailureReason.Changed => "selection",
+            RaceHubFailureReason.Closed => "connection",
+            RaceHubFailureReason.InvalidLayout or RaceHubFailureReason.Frame => "protocol",
             _ => "connection"
         }, error.Message);
 

@@ -78,7 +78,19 @@ internal static class HidWheelOutputs
             }
         }
 
-        foreach (var model in models.Where(m => m.Backend is "logitech" or "standard-hid"))
+        foreach (var candidate in StandardCandidates(models, "logitech", "standard-hid"))
+        {
+            yield return candidate;
+        }
+    }
+
+    /// <summary>
+    /// Finds the wheels of the models of the given backends by their HID identity and report
+    /// format; each is written by the standard HID session.
+    /// </summary>
+    internal static IEnumerable<WheelCandidate> StandardCandidates(BackendModel[] models, params string[] backends)
+    {
+        foreach (var model in models.Where(m => backends.Contains(m.Backend)))
         {
             foreach (var device in DeviceList.Local
                 .GetHidDevices(model.Hid?.VendorId ?? model.VendorId, model.Hid?.ProductId ?? model.ProductId)
