@@ -60,7 +60,11 @@ internal static class WindowsSession
         {
             WTSFreeMemory(value);
         }
-        var desktop = active ? OpenInputDesktop(0, false, ReadObjects) : nint.Zero;
+        if (!active)
+        {
+            return false;
+        }
+        var desktop = OpenInputDesktop(0, false, ReadObjects);
         if (desktop == nint.Zero)
         {
             return false;

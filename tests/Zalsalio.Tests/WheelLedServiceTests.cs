@@ -89,12 +89,10 @@ public sealed class WheelLedServiceTests : IDisposable
         var models = WheelModels.Load(folder, catalog);
         Assert.Equal(["dir-model", "catalog-hub"], models.Select(model => model.ModelId));
         Assert.Equal(new RaceHubMatch(1, 2, 0), models[1].RaceHub);
-        // Each validator refuses at load: the GPX+ light count, then the RaceHub flag pairs.
+        // The premium validator refuses a GPX+ model file without its 21 lights (the RaceHub one
+        // refuses at the program's start, above).
         Write("dir.json", """{"modelId":"dir-model","name":"Dir","backend":"pse-gpx","channelCount":24,"groups":[],"vendorId":1,"productId":2}""");
         Assert.Equal("selection", Assert.Throws<WheelFailure>(() => WheelModels.Load(folder, null)).Code);
-        File.Delete(Path.Combine(folder, "dir.json"));
-        Write("catalog.txt", "[" + RaceHubModel.Replace("FLAGS", "1") + "]");
-        Assert.Equal("selection", Assert.Throws<WheelFailure>(() => WheelModels.Load(folder, catalog)).Code);
     }
 
     public void Dispose() => Directory.Delete(folder, true);
