@@ -44,9 +44,9 @@ internal static class RaceHubScreenTests
     snapshot = RaceHubSnapshot.Read(accessor);
     var ledProducer = Open(RaceHubComponent.Leds);
     var secondUnavailable = false;
-    // A second LED lease must fail with Unavailable. The using disposes it if it opens anyway.
+    // A second LED lease must fail with Busy. The using disposes it if it opens anyway.
     try { using var rejected = Open(RaceHubComponent.Leds); }
-    catch (RaceHubFailure failure) { secondUnavailable = failure.Reason == RaceHubFailureReason.Unavailable; }
+    catch (RaceHubFailure failure) { secondUnavailable = failure.Reason == RaceHubFailureReason.Busy; }
     check(secondUnavailable, "RaceHub component lease rejects a second LED writer");
 
     var displayProducer = Open(RaceHubComponent.Display);
@@ -102,11 +102,11 @@ internal static class RaceHubScreenTests
         "Stopping screen output clears pixels while preserving LED output and producer presence");
 
     // Changing the int at offset 20 under open producers must make the next write fail with
-    // IncompatibleWheel.
+    // Changed.
     accessor.Write(20, 1);
     var changedWheelRejected = false;
     try { ledProducer.WriteLeds(leds, rpm); }
-    catch (RaceHubFailure failure) { changedWheelRejected = failure.Reason == RaceHubFailureReason.IncompatibleWheel; }
+    catch (RaceHubFailure failure) { changedWheelRejected = failure.Reason == RaceHubFailureReason.Changed; }
     ledProducer.Dispose();
     // publishedSnapshot was read before the rejected write, so this shows that write left the
     // buffers and byte 112 untouched.
@@ -120,18 +120,18 @@ internal static class RaceHubScreenTests
 
     var externalOwnerRejected = false;
     try { using var rejected = Open(RaceHubComponent.Display); }
-    catch (RaceHubFailure failure) { externalOwnerRejected = failure.Reason == RaceHubFailureReason.Unavailable; }
+    catch (RaceHubFailure failure) { externalOwnerRejected = failure.Reason == RaceHubFailureReason.Busy; }
     check(externalOwnerRejected, "Preexisting external RaceHub producer cannot be adopted by RenroTia");
 
     // Offsets 4 and 8 hold width and height, 40 the first buffer address and 88 the first buffer
-    // size. Each must be rejected as Malformed when set to int.MaxValue.
+    // size. Each must be rejected as InvalidLayout when set to int.MaxValue.
     foreach (var offset in new[] { 4, 8, 40, 88 })
     {
       var malformed = header.ToArray();
       BinaryPrimitives.WriteInt32LittleEndian(malformed.AsSpan(offset), int.MaxValue);
       var rejected = false;
       try { RaceHubSnapshot.ReadHeader(malformed, mappedBytes); }
-      catch (RaceHubFailure failure) { rejected = failure.Reason == RaceHubFailureReason.Malformed; }
+      catch (RaceHubFailure failure) { rejected = failure.Reason == RaceHubFailureReason.InvalidLayout; }
       check(rejected, "RaceHub screen dimensions and every mapped buffer interval are bounded before publication");
     }
   }

@@ -10,6 +10,13 @@ internal sealed class ScreenFailure(string message) : IOException(message) { }
 
 internal static class ScreenModels
 {
+    static ScreenModel[]? models;
+
+    /// <summary>
+    /// The catalogue, loaded once on first use; a failed load is retried on the next use.
+    /// </summary>
+    internal static ScreenModel[] Models => models ??= Load();
+
     internal static ScreenModel[] Load()
     {
         // Single throws when no resource name, or more than one, ends with the catalogue file

@@ -329,8 +329,8 @@ static class LegacyUsbd480
                         continue;
                     }
                     ScreenModel model = matching[0];
-                    candidates.Add(new("usbd480-" + identity.Revision, model,
-                        check => new UsbScreenOutput(Open(entry), model, check, identity.Revision)));
+                    candidates.Add(new("usbd480-" + identity.Serial, model,
+                        check => new UsbScreenOutput(Open(entry), model, check, identity.Serial)));
                 }
                 catch (IOException exception)
                 {
