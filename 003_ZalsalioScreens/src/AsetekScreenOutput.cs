@@ -19,7 +19,8 @@ internal sealed class AsetekScreenOutput(RaceHubProducer producer, ScreenModel m
 		// SingleOrDefault throws if more than one model uses this protocol, and gives null when
 		// none does.
 		ScreenModel model = models.SingleOrDefault((ScreenModel m) => m.Match.Protocol == "asetek-racehub");
-		if (model is null)
+		// Named maps exist only on Windows, so no RaceHub screen is found elsewhere.
+		if (model is null || !OperatingSystem.IsWindows())
 			return [];
 		try
 		{

@@ -33,6 +33,7 @@ internal static class DeviceHardwareInventory {
     /// </summary>
     static string Property(nint set,ref DeviceInfo info,uint property){var data=new byte[1024];return SetupDiGetDeviceRegistryProperty(set,ref info,property,out _,data,1024,out var needed)&&needed>1&&needed<=1024?Text(System.Text.Encoding.Unicode.GetString(data,0,(int)needed).Split('\0')[0]):"";}
     static Found[] Find(out bool truncated) {
+        if(!OperatingSystem.IsWindows())throw new ScreenFailure("Checking connected USB devices requires Windows.");
         // Flags 6 ask for present devices across all interface classes under the "USB" enumerator;
         // a result of -1 is the invalid-handle value.
         nint set = SetupDiGetClassDevs(nint.Zero,"USB",nint.Zero,6);if(set==new nint(-1))throw new ScreenFailure("Connected USB devices could not be checked. Try again.");

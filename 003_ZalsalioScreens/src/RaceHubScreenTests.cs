@@ -26,18 +26,25 @@ internal static class RaceHubScreenTests
     check(AsetekScreenOutput.EncodeBgra(pixels).SequenceEqual(expected),
         "RaceHub screen converts RGB565 primary colors to BGRA without changing LED RGBA order");
 
-    // A fresh GUID in the name keeps concurrent runs from opening each other's mapping.
+    // A fresh GUID in the name keeps concurrent runs from opening each other's leases.
     var name = $@"Local\RenroTiaRaceHubTests-{Guid.NewGuid()}";
+    // Named maps exist only on Windows, so every producer maps one shared temp file instead; it
+    // is deleted when this test's own map closes.
+    var path = Path.GetTempFileName();
+    // Two BGRA screen buffers, then the header and two LED and two rev buffers.
+    const long mappedBytes = 800L * 480 * 4 * 2 + 120 + 60 * 2 + 24 * 2;
+    MemoryMappedFile Map(FileOptions options) => MemoryMappedFile.CreateFromFile(new FileStream(path, FileMode.Open,
+        FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete, 4096, options), null, mappedBytes,
+        MemoryMappedFileAccess.ReadWrite, HandleInheritability.None, false);
     RaceHubSnapshot snapshot = default;
     // This captures snapshot by reference, so it must only be called after the header below is
     // written and read back.
     RaceHubProducer Open(RaceHubComponent component)
     {
-      var mapping = MemoryMappedFile.OpenExisting(name);
+      var mapping = Map(FileOptions.None);
       return new RaceHubProducer(mapping, mapping.CreateViewAccessor(), component, snapshot, $"{name}-lease");
     }
-    const long mappedBytes = 800L * 480 * 2 * 2 + 120 + 60 * 2 + 24 * 2;
-    using var mapping = MemoryMappedFile.CreateNew(name, mappedBytes);
+    using var mapping = Map(FileOptions.DeleteOnClose);
     using var accessor = mapping.CreateViewAccessor();
     var header = Header();
     accessor.WriteArray(0, header, 0, header.Length);

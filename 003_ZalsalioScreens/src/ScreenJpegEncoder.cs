@@ -11,6 +11,7 @@ internal static class ScreenJpegEncoder
 {
   internal static byte[] Encode(byte[] rgb565, int width, int height)
   {
+    if (!OperatingSystem.IsWindows()) throw new ScreenFailure("MagicDash screens require Windows.");
     // The long product cannot overflow. The 2 MiB cap binds before 1920 x 1920: 1024 x 1024 is
     // exactly 2,097,152 bytes and still passes.
     if (width is < 1 or > 1920 || height is < 1 or > 1920 ||

@@ -50,6 +50,7 @@ internal static class ScreenSerialPorts
 
     internal static IEnumerable<Port> List()
     {
+        if (!OperatingSystem.IsWindows()) return [];
         Guid ports = new("86e0d1e0-8089-11d0-9ce4-08003e301f73");
         nint set = SetupDiGetClassDevs(ref ports, null, nint.Zero, PresentDevices | DeviceInterfaces);
         if (set == new nint(-1)) throw new ScreenFailure(

@@ -472,15 +472,25 @@ static class Program
     static async Task<int> Main(string[] args)
     {
         ConfigureLibraries();
-        // The named semaphore allows one service per session. A second copy replies "busy" at once
-        // and exits with success.
-        using var instance = new Semaphore(1, 1, @"Local\io.github.screenowner.zalsalio.screen-service");
-        if (!instance.WaitOne(TimeSpan.Zero))
+        if (args.SequenceEqual(["--self-test"])) return ScreenSelfTests.Run();
+        if (args is ["--hardware-list"] or ["--hardware-report", _])
+        {
+            try { Reply(args.Length == 1 ? DeviceHardwareInventory.List() : DeviceHardwareInventory.Inspect(args[1])); return 0; }
+            catch (ScreenFailure exception)
+            {
+                Reply(new { type = "error", message = exception.Message });
+                return 1;
+            }
+        }
+        // The named mutex allows one service per session. It is never waited on and works only as
+        // an existence marker. A second copy replies "busy" at once and exits with success.
+        using var instance = new Mutex(false, @"Local\io.github.screenowner.zalsalio.screen-service", out bool created);
+        if (!created)
         {
             Reply(new { type = "busy" });
             return 0;
         }
-        // This is never cleared, so the semaphore is always released on exit.
+        // This is never cleared, so the marker is always released on exit.
         bool held = true;
         Exception? failure = null;
         LibUsbScreens? usb = null;
@@ -513,7 +523,7 @@ static class Program
             // wins and each id appears once.
             ScreenCandidate[] candidates = [.. (usb?.Discover(ScreenModels.Models) ?? [])
                 .Where(c => !legacy.Any(l => l.DeviceId == c.DeviceId)), .. legacy,
-                .. HidSerialScreens.Discover(ScreenModels.Models)];
+                .. HidSerialScreens.Discover(ScreenModels.Models), .. AsetekScreenOutput.Discover(ScreenModels.Models)];
             if (args[0] == "--enumerate")
             {
                 var exact = candidates.Where(c => c.DeviceId == args[1]).ToArray();
@@ -765,7 +775,7 @@ static class Program
             try { if (session?.ActiveProcess != null) await session.ActiveProcess.Task; }
             catch { }
             usb?.Dispose();
-            if (held) instance.Release();
+            if (held) instance.Dispose();
         }
         Reply(new { type = "error", message = failure?.Message ?? "This screen did not respond. Unplug its data cable and reconnect it to power." });
         return 1;
