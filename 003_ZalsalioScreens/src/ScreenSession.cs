@@ -6,7 +6,7 @@ namespace Zalsalio.Screens;
 /// <summary>
 /// Checks the Windows session that a screen belongs to.
 /// </summary>
-internal sealed class ScreenSession
+internal sealed partial class ScreenSession
 {
     private const int ConnectState = 8;
     private const int Active = 0;

@@ -440,7 +440,7 @@ static class LegacyUsbd480
 
 static class Program
 {
-    static void Reply(object reply)
+    internal static void Reply(object reply)
     {
         Console.Out.WriteLine(JsonSerializer.Serialize(reply));
         Console.Out.Flush();
@@ -484,8 +484,8 @@ static class Program
         }
         // The named mutex allows one service per session. It is never waited on and works only as
         // an existence marker. A second copy replies "busy" at once and exits with success.
-        using var instance = new Mutex(false, @"Local\io.github.screenowner.zalsalio.screen-service", out bool created);
-        if (!created)
+        using var instance = new Mutex(false, @"Local\io.github.screenowner.zalsalio.screen-service", out bool createdNew);
+        if (!createdNew)
         {
             Reply(new { type = "busy" });
             return 0;
@@ -604,21 +604,24 @@ static class Program
             else { output.Begin(); output.Frame(session.Pixels[session.CurrentMode]); check(); }
             check();
             Reply(new { type = "running" });
+            // One read stays pending across passes, so no second read fills the same buffer.
+            Task? pending = null;
             do
             {
                 Task mode = durableIntent ? Task.CompletedTask
-                    : ReadInput(input, length, check);
+                    : pending ??= ReadInput(input, length, check);
+                // An absent source waits forever, so only a real one wakes the loop.
                 Task telemetry = durableIntent || session.Background == null || session.BackgroundMode < 0 ||
-                    ScreenTelemetry.Unsupported(session.Background.Procedure[..^2], out _) ? Task.CompletedTask : Task.Delay(1000);
-                Task pollDone = session.Background == null ? Task.CompletedTask : Task.Delay(250);
-                Task processDone = session.ActiveProcess == null ? Task.CompletedTask : session.ActiveProcess.Task;
+                    ScreenTelemetry.Unsupported(session.Background.Procedure[..^2], out _) ? Task.Delay(Timeout.Infinite) : Task.Delay(1000);
+                Task pollDone = session.Background == null ? Task.Delay(Timeout.Infinite) : Task.Delay(250);
+                Task processDone = session.ActiveProcess == null ? Task.Delay(Timeout.Infinite) : session.ActiveProcess.Task;
                 await Task.WhenAny(mode, telemetry, pollDone, processDone);
                 check();
                 if (ScreenWork.CheckDeviceType(session, distinguishMultifunction: false))
                     throw new ScreenFailure("The replacement device is a different USB function. Choose your screen again.");
                 ScreenSource.ProcessCompleted(session);
-                // Once a stop is pending, background polling skips physical devices and no new
-                // frames are drawn.
+                // While a stop or a message is pending, background polling skips physical devices
+                // and no new frames are drawn; the message is still handled below.
                 bool stopPending = durableIntent || mode.IsCompleted;
                 if (ScreenSource.Poll(session, skipPhysical: stopPending) is { } background && !stopPending)
                 {
@@ -656,15 +659,17 @@ static class Program
                     continue;
                 }
                 if (!stopPending) await ScreenWork.FlushAsync(check);
-                // Only unexpected read faults are rethrown. End of stream, disposal and I/O errors
+                // A message is there unless the durable intent holds. Only unexpected read faults
+                // are rethrown. End of stream, disposal, I/O errors and a timed-out (canceled) read
                 // fall through as a null message and are handled by Navigate.
-                if (!stopPending && mode.IsCompleted && mode.IsFaulted && mode.Exception is
+                if (!durableIntent && mode.IsCompleted && mode.IsFaulted && mode.Exception is
                         { InnerException: not EndOfStreamException and not ObjectDisposedException and not IOException and not InvalidOperationException })
                     throw mode.Exception!;
-                if (!stopPending && mode.IsCompleted)
+                if (!durableIntent && mode.IsCompleted)
                 {
-                    ScreenRuntimeMessage? message = mode.IsFaulted ? null
-                        : JsonSerializer.Deserialize<ScreenRuntimeMessage>(length);
+                    pending = null;
+                    ScreenRuntimeMessage? message = mode.IsCompletedSuccessfully
+                        ? JsonSerializer.Deserialize<ScreenRuntimeMessage>(length) : null;
                     if (message?.Type == "saveTurbo")
                     {
                         if (message.Byte != 0 && message.Byte != 1)

@@ -1,0 +1,40 @@
+namespace Zalsalio.Screens;
+
+/// <summary>
+/// Takes the frames that the background app keeps in its file, and notices when the app exits.
+/// </summary>
+internal static class ScreenSource
+{
+    /// <summary>
+    /// Stores a new frame from the background's file for its mode and returns it while that mode is
+    /// shown. With skipPhysical it is held back for ScreenTelemetry.DelayFrames instead of being
+    /// returned for the physical screen.
+    /// </summary>
+    internal static ScreenUpdate? Poll(ScreenSession session, bool skipPhysical = false)
+    {
+        // Frames held back while a stop or a message was pending are stale once polling resumes.
+        if (!skipPhysical) ScreenTelemetry.HeldFrames.Clear();
+        int mode = session.BackgroundMode;
+        if (session.Background == null || mode < 0) return null;
+        byte[] frame;
+        // A file that is missing or being replaced holds no new frame yet.
+        try { frame = File.ReadAllBytes(session.Background.File); }
+        catch (IOException) { return null; }
+        if (frame.Length == 0 || frame.AsSpan().SequenceEqual(session.Pixels[mode])) return null;
+        session.Pixels[mode] = frame;
+        if (session.CurrentMode != mode) return null;
+        if (!skipPhysical) return new(frame, mode, ScreenDisplay.State(mode, session.TurboMode));
+        ScreenTelemetry.HeldFrames.Add(frame);
+        return null;
+    }
+
+    /// <summary>
+    /// Once the background app has exited, the session owes a restore of its mode.
+    /// </summary>
+    internal static void ProcessCompleted(ScreenSession session)
+    {
+        if (session.ActiveProcess?.Task.IsCompleted != true) return;
+        session.ActiveProcess = null;
+        session.RestoreSequence++;
+    }
+}
