@@ -26,27 +26,34 @@ internal static class RaceHubScreenTests
     check(AsetekScreenOutput.EncodeBgra(pixels).SequenceEqual(expected),
         "RaceHub screen converts RGB565 primary colors to BGRA without changing LED RGBA order");
 
-    // A fresh GUID in the name keeps concurrent runs from opening each other's mapping.
+    // A fresh GUID in the name keeps concurrent runs from opening each other's leases.
     var name = $@"Local\RenroTiaRaceHubTests-{Guid.NewGuid()}";
+    // Named maps exist only on Windows, so every producer maps one shared temp file instead; it
+    // is deleted when this test's own map closes.
+    var path = Path.GetTempFileName();
+    // Two BGRA screen buffers, then the header and two LED and two rev buffers.
+    const long mappedBytes = 800L * 480 * 4 * 2 + 120 + 60 * 2 + 24 * 2;
+    MemoryMappedFile Map(FileOptions options) => MemoryMappedFile.CreateFromFile(new FileStream(path, FileMode.Open,
+        FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete, 4096, options), null, mappedBytes,
+        MemoryMappedFileAccess.ReadWrite, HandleInheritability.None, false);
     RaceHubSnapshot snapshot = default;
     // This captures snapshot by reference, so it must only be called after the header below is
     // written and read back.
     RaceHubProducer Open(RaceHubComponent component)
     {
-      var mapping = MemoryMappedFile.OpenExisting(name);
+      var mapping = Map(FileOptions.None);
       return new RaceHubProducer(mapping, mapping.CreateViewAccessor(), component, snapshot, $"{name}-lease");
     }
-    const long mappedBytes = 800L * 480 * 2 * 2 + 120 + 60 * 2 + 24 * 2;
-    using var mapping = MemoryMappedFile.CreateNew(name, mappedBytes);
+    using var mapping = Map(FileOptions.DeleteOnClose);
     using var accessor = mapping.CreateViewAccessor();
     var header = Header();
     accessor.WriteArray(0, header, 0, header.Length);
     snapshot = RaceHubSnapshot.Read(accessor);
     var ledProducer = Open(RaceHubComponent.Leds);
     var secondUnavailable = false;
-    // A second LED lease must fail with Unavailable. The using disposes it if it opens anyway.
+    // A second LED lease must fail with Busy. The using disposes it if it opens anyway.
     try { using var rejected = Open(RaceHubComponent.Leds); }
-    catch (RaceHubFailure failure) { secondUnavailable = failure.Reason == RaceHubFailureReason.Unavailable; }
+    catch (RaceHubFailure failure) { secondUnavailable = failure.Reason == RaceHubFailureReason.Busy; }
     check(secondUnavailable, "RaceHub component lease rejects a second LED writer");
 
     var displayProducer = Open(RaceHubComponent.Display);
@@ -102,11 +109,11 @@ internal static class RaceHubScreenTests
         "Stopping screen output clears pixels while preserving LED output and producer presence");
 
     // Changing the int at offset 20 under open producers must make the next write fail with
-    // IncompatibleWheel.
+    // Changed.
     accessor.Write(20, 1);
     var changedWheelRejected = false;
     try { ledProducer.WriteLeds(leds, rpm); }
-    catch (RaceHubFailure failure) { changedWheelRejected = failure.Reason == RaceHubFailureReason.IncompatibleWheel; }
+    catch (RaceHubFailure failure) { changedWheelRejected = failure.Reason == RaceHubFailureReason.Changed; }
     ledProducer.Dispose();
     // publishedSnapshot was read before the rejected write, so this shows that write left the
     // buffers and byte 112 untouched.
@@ -120,18 +127,18 @@ internal static class RaceHubScreenTests
 
     var externalOwnerRejected = false;
     try { using var rejected = Open(RaceHubComponent.Display); }
-    catch (RaceHubFailure failure) { externalOwnerRejected = failure.Reason == RaceHubFailureReason.Unavailable; }
+    catch (RaceHubFailure failure) { externalOwnerRejected = failure.Reason == RaceHubFailureReason.Busy; }
     check(externalOwnerRejected, "Preexisting external RaceHub producer cannot be adopted by RenroTia");
 
     // Offsets 4 and 8 hold width and height, 40 the first buffer address and 88 the first buffer
-    // size. Each must be rejected as Malformed when set to int.MaxValue.
+    // size. Each must be rejected as InvalidLayout when set to int.MaxValue.
     foreach (var offset in new[] { 4, 8, 40, 88 })
     {
       var malformed = header.ToArray();
       BinaryPrimitives.WriteInt32LittleEndian(malformed.AsSpan(offset), int.MaxValue);
       var rejected = false;
       try { RaceHubSnapshot.ReadHeader(malformed, mappedBytes); }
-      catch (RaceHubFailure failure) { rejected = failure.Reason == RaceHubFailureReason.Malformed; }
+      catch (RaceHubFailure failure) { rejected = failure.Reason == RaceHubFailureReason.InvalidLayout; }
       check(rejected, "RaceHub screen dimensions and every mapped buffer interval are bounded before publication");
     }
   }
