@@ -744,9 +744,9 @@ static class Program
                 }
             } while (!durableIntent);
             bool? decision = ScreenWork.ClosingDecision(session);
-            // With no decision yet, one more message is awaited. Whatever arrives, or a failure,
-            // turns into false, so the screen is not cleared.
-            if (decision == null) decision = await ReadInput(input, length, check).ContinueWith(_ => false);
+            // With no decision yet, one more message is awaited (the loop's pending read, if any).
+            // Whatever arrives, or a failure, turns into false, so the screen is not cleared.
+            if (decision == null) decision = await (pending ?? ReadInput(input, length, check)).ContinueWith(_ => false);
             ScreenWork.Shutdown(session);
             if (decision == true) output.Clear();
             if (durableIntent) output.Off();
