@@ -660,8 +660,8 @@ static class Program
                 }
                 if (!stopPending) await ScreenWork.FlushAsync(check);
                 // A completed read is handled unless the durable intent holds (its mode is no read).
-                // Only unexpected read faults are rethrown. End of stream, disposal, I/O errors and a timed-out (canceled) read
-                // fall through as a null message and are handled by Navigate.
+                // Only unexpected read faults are rethrown. End of stream, disposal, I/O errors and a
+                // timed-out (canceled) read fall through as a null message and are handled by Navigate.
                 if (!durableIntent && mode.IsCompleted && mode.IsFaulted && mode.Exception is
                         { InnerException: not EndOfStreamException and not ObjectDisposedException and not IOException and not InvalidOperationException })
                     throw mode.Exception!;
