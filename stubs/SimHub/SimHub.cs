@@ -112,7 +112,7 @@ namespace SimHub.Plugins.Devices
     {
         public Guid InstanceId { get; } = Guid.NewGuid();
         public CompositeDeviceInstance RootInstance { get; internal set; }
-        public bool Enabled { get; set; } = true;
+        public virtual bool Enabled { get; set; } = true;
         public bool IsConnected { get; set; }
     }
 
@@ -178,7 +178,21 @@ namespace SimHub.Plugins.OutputPlugins.GraphicalDash.BitmapDisplay
     /// <summary>A screen device: shows the dashboard chosen by name with its settings.</summary>
     public class BitmapDisplayDevice<TSettings> : SimHub.Plugins.Devices.DeviceInstance where TSettings : BitmapDisplaySettings, new()
     {
+        BitmapDisplayInstance closedDisplay;
         public TSettings Settings { get; } = new TSettings();
+
+        /// <summary>Disabling the screen closes its open display; enabling it opens the same display again.</summary>
+        public override bool Enabled
+        {
+            get { return base.Enabled; }
+            set
+            {
+                if (base.Enabled && !value) { closedDisplay = Settings.BitmapDisplayInstance; Settings.BitmapDisplayInstance = null; }
+                else if (!base.Enabled && value && closedDisplay != null) { Settings.BitmapDisplayInstance = closedDisplay; closedDisplay = null; }
+                base.Enabled = value;
+            }
+        }
+
         public void SetDashboard(string dashboard) { Settings.CurrentDashboard.Dashboard = dashboard; }
     }
 }

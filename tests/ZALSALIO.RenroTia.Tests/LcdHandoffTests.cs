@@ -139,16 +139,16 @@ namespace ZALSALIO.RenroTia.Tests
             var session = new ZalsalioLcdHandoffSession();
             var lease = Lease(null, UsbScreen, usbWheel.InstanceId);
 
-            session.Tick(lease, now, true, () => new[] { target, usbTarget });
-            Assert.Equal("releasing", session.Status.Phase);
-            Assert.False(vocore.Enabled);
-            vocore.Settings.BitmapDisplayInstance = null;
+            var display = vocore.Settings.BitmapDisplayInstance;
             session.Tick(lease, now, true, () => new[] { target, usbTarget });
             Assert.Equal("released", session.Status.Phase);
+            Assert.False(vocore.Enabled);
+            Assert.Null(vocore.Settings.BitmapDisplayInstance);
 
             session.Tick(lease, now, false, null);
             Assert.Equal("restored", session.Status.Phase);
             Assert.True(vocore.Enabled);
+            Assert.Same(display, vocore.Settings.BitmapDisplayInstance);
         }
     }
 }
