@@ -7,8 +7,8 @@ internal static class ScreenSource
 {
     /// <summary>
     /// Stores a new frame from the background's file for its mode and returns it while that mode is
-    /// shown. With skipPhysical it is held back for ScreenTelemetry.DelayFrames instead of being
-    /// returned for the physical screen.
+    /// shown. With skipPhysical a frame for the shown mode is held back for ScreenTelemetry.DelayFrames
+    /// instead, and left unstored until a poll without skipPhysical returns it.
     /// </summary>
     internal static ScreenUpdate? Poll(ScreenSession session, bool skipPhysical = false)
     {
@@ -21,11 +21,11 @@ internal static class ScreenSource
         try { frame = File.ReadAllBytes(session.Background.File); }
         catch (IOException) { return null; }
         if (frame.Length == 0 || frame.AsSpan().SequenceEqual(session.Pixels[mode])) return null;
+        // A frame held back for the shown mode is not stored as drawn, so the next poll draws it.
+        if (skipPhysical && session.CurrentMode == mode) { ScreenTelemetry.HeldFrames.Add(frame); return null; }
         session.Pixels[mode] = frame;
         if (session.CurrentMode != mode) return null;
-        if (!skipPhysical) return new(frame, mode, ScreenDisplay.State(mode, session.TurboMode));
-        ScreenTelemetry.HeldFrames.Add(frame);
-        return null;
+        return new(frame, mode, ScreenDisplay.State(mode, session.TurboMode));
     }
 
     /// <summary>

@@ -197,6 +197,19 @@ public sealed class ScreenSessionTests : IDisposable
     }
 
     [Fact]
+    public void ABackgroundFrameHeldBackWhileAMessageIsPendingIsDrawnByTheNextPoll()
+    {
+        string file = Path.Combine(folder, "background.bin");
+        ScreenSession session = Run(JsonSerializer.Serialize(new
+        {
+            background = new { procedure = "dashboard()", mode = 0, command = new[] { "true" }, file }
+        }), new byte[2]);
+        File.WriteAllBytes(file, [9, 9]);
+        Assert.Null(ScreenSource.Poll(session, skipPhysical: true));
+        Assert.Equal([9, 9], ScreenSource.Poll(session)?.Pixels);
+    }
+
+    [Fact]
     public void TheDurableIntentClearsTheScreenAndSwitchesItOff()
     {
         Start("""{"off":true}""", 1);
