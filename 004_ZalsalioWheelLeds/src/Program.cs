@@ -12,7 +12,7 @@ namespace Zalsalio.WheelLeds;
 internal static class Program
 {
     private static readonly object Gate = new();
-    private static readonly Dictionary<string, WheelCandidate> Candidates = new();
+    internal static readonly Dictionary<string, WheelCandidate> Candidates = new();
     private static IWheelOutput? current;
     private static Mutex? lease;
     private static long lastFrame;

@@ -20,6 +20,7 @@ internal sealed class WindowsFeatureReports : IWheelReportTransport
         string name, uint access, uint share, nint security, uint creation, uint flags, nint template);
 
     [DllImport("hid.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool HidD_SetFeature(SafeFileHandle device, byte[] report, int length);
 
     internal WindowsFeatureReports(string devicePath)

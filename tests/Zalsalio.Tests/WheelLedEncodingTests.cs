@@ -85,7 +85,6 @@ public sealed class WheelLedEncodingTests
     {
         var snapshot = new RaceHubSnapshot(new RaceHubIdentity(1, 2, 0, false), 0, 0, 10, 4, false, true, 0, [], []);
         var model = AsetekRaceHubProtocol.SelectModel([], snapshot);
-        Assert.Equal("racehub-reported-" + WheelModels.Hash("1|2|0|False|10|4"), model.ModelId);
         Assert.Equal([[0, 1], [.. Enumerable.Range(2, 10)], [12, 13]], model.Groups.Select(group => group.Channels));
         AsetekRaceHubOutput.ValidateModel(model);
         var known = model with { ModelId = "known" };

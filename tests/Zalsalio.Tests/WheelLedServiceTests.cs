@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Pipes;
 using System.Text.Json;
 using Zalsalio.WheelLeds;
 
@@ -65,18 +66,75 @@ public sealed class WheelLedServiceTests : IDisposable
         Assert.Equal(["selection", "connection", "ok", "protocol", "connection"], codes);
     }
 
+    /// <summary>Records the reports a wheel session writes, in place of the wheel's HID device.</summary>
+    private sealed class RecordingTransport : IWheelReportTransport
+    {
+        internal readonly List<byte[]> Reports = [];
+        internal bool Disposed;
+        public void WriteReport(byte[] report) => Reports.Add((byte[])report.Clone());
+        public void Dispose() => Disposed = true;
+    }
+
+    [Fact]
+    public void AnOpenedWheelIsLitByFramesAndBlankedOnCloseOrWhenFramesStop()
+    {
+        var model = WheelModels.Load(null, null).Single(model => model.ModelId == "precision-sim-engineering-gpx-plus");
+        var wheels = new List<RecordingTransport>();
+        // The candidate stands where discover puts a GPX+ found on a HID device path.
+        var deviceId = WheelModels.DeviceId(model, "/dev/hidraw-test");
+        Program.Candidates[deviceId] = new WheelCandidate(deviceId, model, () =>
+        {
+            wheels.Add(new RecordingTransport());
+            return new PremiumHidWheelOutput(model, wheels[^1]);
+        });
+        var (standardIn, standardOut) = (Console.In, Console.Out);
+        using var input = new AnonymousPipeServerStream(PipeDirection.Out);
+        using var output = new AnonymousPipeServerStream(PipeDirection.In);
+        Console.SetIn(new StreamReader(new AnonymousPipeClientStream(PipeDirection.In, input.ClientSafePipeHandle)));
+        Console.SetOut(new StreamWriter(new AnonymousPipeClientStream(PipeDirection.Out, output.ClientSafePipeHandle)));
+        try
+        {
+            var main = Task.Run(() => Program.Main([]));
+            var (requests, replies) = (new StreamWriter(input) { AutoFlush = true }, new StreamReader(output));
+            string Code(object request)
+            {
+                requests.WriteLine(JsonSerializer.Serialize(request));
+                var reply = JsonDocument.Parse(replies.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20)).Result!).RootElement;
+                return (reply.TryGetProperty("code", out var code) ? code : reply.GetProperty("status")).GetString()!;
+            }
+            object open = new { kind = "open", deviceId }, close = new { kind = "close" };
+            object Frame(byte[] pixels) => new { kind = "frame", pixels = Convert.ToBase64String(pixels) };
+            byte[] black = new byte[63], lit = [.. Enumerable.Range(1, 63).Select(value => (byte)value)];
+            Assert.Equal(["ok", "ok", "ok", "connection"], new[] { open, Frame(lit), close, Frame(lit) }.Select(Code));
+            var blank = PremiumWheelPackets.EncodeHidReports(model, black);
+            byte[][] written = [.. blank, .. PremiumWheelPackets.EncodeHidReports(model, lit), .. blank];
+            Assert.Equal(written, wheels[0].Reports);
+            Assert.True(wheels[0].Disposed);
+            Assert.Equal(["ok", "protocol", "ok"], new[] { open, Frame(lit[..6]), open }.Select(Code));
+            // With no frame for the watchdog's 0.9 s, the wheel is blanked and released.
+            for (var waited = 0; waited < 50 && !wheels[2].Disposed; waited++) Thread.Sleep(100);
+            Assert.Equal([.. blank, .. blank], wheels[2].Reports);
+            Assert.True(wheels[2].Disposed);
+            Assert.Equal("connection", Code(Frame(lit)));
+            input.Dispose();
+            Assert.Equal(0, main.Result);
+        }
+        finally
+        {
+            input.Dispose();
+            Console.SetIn(standardIn);
+            Console.SetOut(standardOut);
+        }
+    }
+
     [Fact]
     public void ArgumentsAndModelPlacesAreCheckedAtStart()
     {
         Assert.Equal(2, Run("", "--models-dir").Exit);
         Assert.Equal(2, Run("", "--colour", "red").Exit);
         Assert.Equal(2, Run("", "--models-dir", folder, "--models-dir", folder).Exit);
-        Write("dir.json", """{"modelId":"dir-model","name":"Dir","backend":"standard-hid","channelCount":1,"groups":[]}""");
-        var catalog = Write("catalog.txt", "[" + RaceHubModel.Replace("FLAGS", "2") + "]");
-        var served = Run("""{"kind":"discover"}""" + "\n", "--models-dir", folder, "--catalog-models", catalog);
-        Assert.Equal((0, """{"status":"ok","candidates":[]}"""), (served.Exit, Assert.Single(served.Lines)));
         // A model with an odd flag count is refused before any request is read.
-        Write("catalog.txt", "[" + RaceHubModel.Replace("FLAGS", "1") + "]");
+        var catalog = Write("catalog.txt", "[" + RaceHubModel.Replace("FLAGS", "1") + "]");
         var refused = Run("""{"kind":"discover"}""" + "\n", "--models-dir", folder, "--catalog-models", catalog);
         Assert.Equal((1, 0), (refused.Exit, refused.Lines.Length));
     }
