@@ -76,7 +76,7 @@ public sealed class WheelLedServiceTests : IDisposable
     }
 
     [Fact]
-    public void AnOpenedWheelIsLitByFramesAndBlankedOnCloseOrWhenFramesStop()
+    public async Task AnOpenedWheelIsLitByFramesAndBlankedOnCloseOrWhenFramesStop()
     {
         var model = WheelModels.Load(null, null).Single(model => model.ModelId == "precision-sim-engineering-gpx-plus");
         var wheels = new List<RecordingTransport>();
@@ -99,7 +99,7 @@ public sealed class WheelLedServiceTests : IDisposable
             string Code(object request)
             {
                 requests.WriteLine(JsonSerializer.Serialize(request));
-                var reply = JsonDocument.Parse(replies.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20)).Result!).RootElement;
+                var reply = JsonDocument.Parse(replies.ReadLine()!).RootElement;
                 return (reply.TryGetProperty("code", out var code) ? code : reply.GetProperty("status")).GetString()!;
             }
             object open = new { kind = "open", deviceId }, close = new { kind = "close" };
@@ -117,7 +117,7 @@ public sealed class WheelLedServiceTests : IDisposable
             Assert.True(wheels[2].Disposed);
             Assert.Equal("connection", Code(Frame(lit)));
             input.Dispose();
-            Assert.Equal(0, main.Result);
+            Assert.Equal(0, await main);
         }
         finally
         {
