@@ -24,8 +24,7 @@ internal static class ScreenSource
         // A frame held back for the shown mode is not stored as drawn, so the next poll draws it.
         if (skipPhysical && session.CurrentMode == mode) { ScreenTelemetry.HeldFrames.Add(frame); return null; }
         session.Pixels[mode] = frame;
-        if (session.CurrentMode != mode) return null;
-        return new(frame, mode, ScreenDisplay.State(mode, session.TurboMode));
+        return session.CurrentMode == mode ? ScreenWork.Current(session) : null;
     }
 
     /// <summary>

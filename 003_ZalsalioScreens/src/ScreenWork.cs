@@ -73,7 +73,10 @@ internal static class ScreenWork
     internal static ScreenUpdate Remember(ScreenSession session, ScreenUpdate update) =>
         update with { Revision = ++session.Revision };
 
-    private static ScreenUpdate Current(ScreenSession session) => new(session.Pixels[session.CurrentMode],
+    /// <summary>
+    /// The update of the mode shown, with its frame as the session holds it.
+    /// </summary>
+    internal static ScreenUpdate Current(ScreenSession session) => new(session.Pixels[session.CurrentMode],
         session.CurrentMode, ScreenDisplay.State(session.CurrentMode, session.TurboMode));
 
     /// <summary>
