@@ -3,9 +3,9 @@
  * LD_LIBRARY_PATH). It is not libusb and drives no hardware. Through the libusb-1.0 calls the
  * service makes it presents one Sim-Lab screen (2ADD:1005, 800x480) on bus 1, port 1: vendor
  * requests read its panel and id registers, set its backlight and announce a frame, and bulk
- * writes on endpoint 2 carry the pixels. Each whole frame received is written (overwriting) to the
- * file named by ZALSALIO_STUB_SCREEN_FRAME and the last backlight level, as text, to the file named
- * by ZALSALIO_STUB_SCREEN_BACKLIGHT. Through libusb-0.1 it lists no legacy devices. */
+ * writes on endpoint 2 carry the pixels. Each whole frame received replaces the file named by
+ * ZALSALIO_STUB_SCREEN_FRAME, and the last backlight level, as text, the file named by
+ * ZALSALIO_STUB_SCREEN_BACKLIGHT. Through libusb-0.1 it lists no legacy devices. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -27,13 +27,18 @@ static void power_on(struct device *screen)
     memcpy(screen->registers + 0xf0, id, sizeof id);
 }
 
+/* The bytes go to "<path>.new", which is then renamed over the file, so a reader never sees a
+ * file half written. */
 static void save(const char *variable, const void *bytes, size_t length)
 {
     const char *path = getenv(variable);
+    char written[4096];
     FILE *file;
-    if (path == NULL || *path == 0 || (file = fopen(path, "wb")) == NULL) return;
+    if (path == NULL || *path == 0) return;
+    snprintf(written, sizeof written, "%s.new", path);
+    if ((file = fopen(written, "wb")) == NULL) return;
     fwrite(bytes, 1, length, file);
-    fclose(file);
+    if (fclose(file) == 0) rename(written, path);
 }
 
 int libusb_init(struct context **context)
