@@ -116,9 +116,9 @@ internal static class SerialWheelOutputs
         // SIMHUB_STANDARD accepts protocol versions 1.0 to 1.4. Any other expected protocol needs
         // an exact match.
         var protocolMatches = expected.Protocol == "SIMHUB_STANDARD" ? protocol is "SIMHUB_1.0" or "SIMHUB_1.1" or "SIMHUB_1.2" or "SIMHUB_1.3" or "SIMHUB_1.4" : protocol == expected.Protocol;
-        // Names are not compared for SIMHUB_1.0, or when no name is expected. The LED count is
-        // always compared as invariant-culture text.
-        return protocolMatches && (expected.Protocol == "SIMHUB_1.0" || expected.ExpectedName.Length == 0 || name == expected.ExpectedName) && count == model.ChannelCount.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        // Names are not compared when the device reports SIMHUB_1.0, or when no name is expected.
+        // The LED count is always compared as invariant-culture text.
+        return protocolMatches && (protocol == "SIMHUB_1.0" || expected.ExpectedName.Length == 0 || name == expected.ExpectedName) && count == model.ChannelCount.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
     private static string StandardQuery(SerialPort port, string command)
@@ -141,7 +141,7 @@ internal static class SerialWheelOutputs
     private static bool CheckStandard(SerialPort port, BackendModel model)
     {
         var protocol = StandardQuery(port, "proto");
-        var name = model.Serial!.Protocol == "SIMHUB_1.0" || model.Serial.ExpectedName.Length == 0 ? "" : StandardQuery(port, "dname");
+        var name = protocol == "SIMHUB_1.0" || model.Serial!.ExpectedName.Length == 0 ? "" : StandardQuery(port, "dname");
         return MatchesStandardIdentity(model, protocol, name, StandardQuery(port, "ledsc"));
     }
 

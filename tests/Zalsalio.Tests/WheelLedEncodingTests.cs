@@ -81,6 +81,15 @@ public sealed class WheelLedEncodingTests
     }
 
     [Fact]
+    public void AGenericSerialWheelReportingVersionOneIsMatchedWithoutItsName()
+    {
+        var model = Model("standard-serial", 8) with { Serial = new SerialMatch(1, 2, 115200, "SIMHUB_STANDARD", "Wheel") };
+        // A version 1.0 device is not asked its name; later versions must report the expected one.
+        Assert.True(SerialWheelOutputs.MatchesStandardIdentity(model, "SIMHUB_1.0", "", "8"));
+        Assert.False(SerialWheelOutputs.MatchesStandardIdentity(model, "SIMHUB_1.1", "Other", "8"));
+    }
+
+    [Fact]
     public void RaceHubLaysFlagsAroundRevsAndSynthesizesTheReportedModel()
     {
         var snapshot = new RaceHubSnapshot(new RaceHubIdentity(1, 2, 0, false), 0, 0, 10, 4, false, true, 0, [], []);
