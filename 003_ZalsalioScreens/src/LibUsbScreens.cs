@@ -57,8 +57,8 @@ internal sealed class LibUsbScreens : IDisposable {
 		return result;
 	}
 	private static IScreenUsb Open(IntPtr device) {
-		// Failure to open or to claim interface 0 is fatal for this candidate and is not caught by
-		// the IOException filter.
+		// Failure to open or to claim interface 0 is fatal for this candidate only: ScreenFailure is an
+		// IOException, so Discover's filter skips the candidate.
 		if (Native.libusb_open(device, out IntPtr handle) != 0 || handle == IntPtr.Zero) throw new ScreenFailure("The USB screen could not be opened. Disable it in other apps and check its installed USB driver.");
 		if (Native.libusb_claim_interface(handle, 0) != 0) { Native.libusb_close(handle); throw new ScreenFailure("The USB screen is busy. Disable it in other apps and try again."); }
 		return new LibUsbPort(handle);
