@@ -42,7 +42,7 @@ public sealed class RaceHubProducer : IDisposable
                 // already exists, another session owns this component.
                 lease = new Mutex(false, leaseName, out bool createdNew);
                 if (!createdNew) throw new RaceHubFailure(RaceHubFailureReason.Busy, "RaceHub output is already in use by another RenroTia session.");
-                owned = true; view.Write(112, (byte)1);
+                owned = true; view.Write(RaceHubSnapshot.PresentOffset, (byte)1);
             });
         }
         catch { ReleaseHandles(); throw; }
@@ -84,7 +84,7 @@ public sealed class RaceHubProducer : IDisposable
         update(snapshot, target);
         // The barrier keeps the frame writes ahead of the sequence store, so a reader that sees
         // the new sequence also sees the finished data.
-        Thread.MemoryBarrier(); view.Write(112, (byte)1); view.Write(116, next);
+        Thread.MemoryBarrier(); view.Write(RaceHubSnapshot.PresentOffset, (byte)1); view.Write(RaceHubSnapshot.SequenceOffset, next);
     }
     private RaceHubSnapshot CheckedSnapshot()
     {
@@ -118,7 +118,7 @@ public sealed class RaceHubProducer : IDisposable
             if (component == RaceHubComponent.Leds) PublishLocked((snapshot, target) => { view.WriteArray(snapshot.Addresses[2 + target], new byte[60], 0, 60); view.WriteArray(snapshot.Addresses[4 + target], new byte[24], 0, 24); });
             else PublishLocked((snapshot, target) => view.WriteArray(snapshot.Addresses[target], new byte[1536000], 0, 1536000));
             // Present stays set while the other component's session still holds its lease.
-            view.Write(112, OtherActive() ? (byte)1 : (byte)0);
+            view.Write(RaceHubSnapshot.PresentOffset, OtherActive() ? (byte)1 : (byte)0);
         }); }
         finally { disposed = true; ReleaseHandles(); }
     }
@@ -141,7 +141,7 @@ public sealed record RaceHubSnapshot(RaceHubIdentity Identity, int DisplayWidth,
         var addresses = Enumerable.Range(0, 6).Select(Long).ToArray(); var sizes = Enumerable.Range(0, 6).Select(Peripheral).ToArray();
         // Slots 0–1 are the display buffers, 2–3 the rev LEDs and 4–5 the flag LEDs. Each must
         // start after the 120-byte header and end inside the view.
-        for (int i = 0; i < 6; i++) { int expected = i < 2 ? 1_536_000 : i < 4 ? 60 : 24; if (sizes[i] != expected || addresses[i] < 120 || addresses[i] > capacity - expected) throw InvalidLayout();
+        for (int i = 0; i < 6; i++) { int expected = i < 2 ? 1_536_000 : i < 4 ? 60 : 24; if (sizes[i] != expected || addresses[i] < HeaderBytes || addresses[i] > capacity - expected) throw InvalidLayout();
             // No two of the six regions may overlap in any byte.
             for (int j = 0; j < i; j++) if (addresses[i] < addresses[j] + sizes[j] && addresses[j] < addresses[i] + sizes[i]) throw InvalidLayout(); }
         return new RaceHubSnapshot(identity, w, h, rev, flag, bytes[36] == 1, bytes[PresentOffset] == 1, BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(SequenceOffset, 4)), addresses, sizes);

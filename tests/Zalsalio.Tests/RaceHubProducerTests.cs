@@ -6,7 +6,7 @@ namespace Zalsalio.Tests;
 
 public sealed class RaceHubProducerTests : IDisposable
 {
-    private const long MappedBytes = 120 + 1_536_000 * 2 + 60 * 2 + 24 * 2;
+    private const long MappedBytes = RaceHubSnapshot.HeaderBytes + 1_536_000 * 2 + 60 * 2 + 24 * 2;
     private readonly string path = Path.GetTempFileName();
     private readonly string scope = $@"Local\RaceHubProducerTests-{Guid.NewGuid()}";
     private readonly RaceHubSnapshot snapshot;
@@ -14,10 +14,10 @@ public sealed class RaceHubProducerTests : IDisposable
     public RaceHubProducerTests()
     {
         // Named maps exist only on Windows, so each producer maps the same temp file instead.
-        var header = new byte[120];
+        var header = new byte[RaceHubSnapshot.HeaderBytes];
         void Int(int offset, int value) => BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(offset), value);
         Int(4, 800); Int(8, 480); Int(12, 15); Int(16, 6); Int(20, 2); header[32] = 1;
-        long address = 120;
+        long address = RaceHubSnapshot.HeaderBytes;
         for (int index = 0; index < 6; index++)
         {
             int size = index < 2 ? 1_536_000 : index < 4 ? 60 : 24;
