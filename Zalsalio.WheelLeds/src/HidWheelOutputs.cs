@@ -240,7 +240,7 @@ internal static class HidWheelOutputs
     {
         private readonly HidDevice device;
         private readonly HidStream stream;
-        private byte wire;
+        private byte wheel;
         private byte module;
         private bool owned;
         private bool disposed;
@@ -275,7 +275,7 @@ internal static class HidWheelOutputs
                         break;
                     }
                 }
-                Model = HidWheelOutputs.MatchFanatec(models, wire, module);
+                Model = HidWheelOutputs.MatchFanatec(models, wheel, module);
                 if (expected is not null && Model?.ModelId != expected.ModelId)
                 {
                     throw new WheelFailure("selection", "The attached Fanatec wheel changed. Choose its wheel profile again.");
@@ -311,11 +311,11 @@ internal static class HidWheelOutputs
             }
             // The module is only marked changed once the wheel is owned, so identity updates seen
             // during the constructor's probe never trip this check.
-            if (owned && (wire != identity[offset + 24] || module != identity[offset + 31]))
+            if (owned && (wheel != identity[offset + 24] || module != identity[offset + 31]))
             {
                 changed = true;
             }
-            wire = identity[offset + 24];
+            wheel = identity[offset + 24];
             module = identity[offset + 31];
             return 2;
         }
@@ -329,16 +329,16 @@ internal static class HidWheelOutputs
             // Pending input is drained before each frame. A read timeout means the queue is empty;
             // 64 non-timeout reads in a row means the wheel is flooding, and the frame is refused.
             stream.ReadTimeout = 1;
-            var services = false;
+            var drained = false;
             for (var drain = 0; drain < 64; drain++)
             {
                 if (ReadIdentity() == 0)
                 {
-                    services = true;
+                    drained = true;
                     break;
                 }
             }
-            if (!services)
+            if (!drained)
             {
                 throw new WheelFailure("busy", "The wheel is sending too many status messages. Close other wheel software and try again.");
             }
