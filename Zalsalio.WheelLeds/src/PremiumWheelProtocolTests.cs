@@ -308,12 +308,12 @@ internal static class PremiumWheelProtocolTests
             "GRID serial identity requires the exact expected count"
         );
 
-        var zp = models.Single(model => model.ModelId == "bavarian-simtec-delta-usb");
-        var zpFrame = new byte[297];
-        zpFrame[296] = 99;
-        var zpReports = PremiumSerialWheelOutput.EncodeReports(zp, zpFrame, []);
+        var bst = models.Single(model => model.ModelId == "bavarian-simtec-delta-usb");
+        var bstFrame = new byte[297];
+        bstFrame[296] = 99;
+        var bstReports = PremiumSerialWheelOutput.EncodeReports(bst, bstFrame, []);
         Equal(
-            zpReports[0][..14],
+            bstReports[0][..14],
             [
                 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, (byte)'s',
                 (byte)'l', (byte)'e', (byte)'d', (byte)'s', 0, 0, 0,
@@ -323,7 +323,7 @@ internal static class PremiumWheelProtocolTests
         // The payload sits after a 14-byte header; 99 lights of RGB end right before the ff fe fd
         // terminator.
         Equal(
-            zpReports[0][305..],
+            bstReports[0][305..],
             [0, 0, 99, 0xff, 0xfe, 0xfd],
             "BST final RGB triple precedes the serial terminator"
         );
@@ -356,7 +356,7 @@ internal static class PremiumWheelProtocolTests
             "LMX apply must not include unrelated settings"
         );
         // Feature report, no report ID, 64 bytes.
-        var x29Match = new ReportDescriptor([
+        var arturaMatch = new ReportDescriptor([
             0x06, 0x00, 0xff, 0x09, 0x01, 0xa1, 0x01, 0x15, 0x00, 0x26, 0xff, 0x00,
             0x75, 0x08, 0x95, 0x40, 0x09, 0x02, 0xb1, 0x02, 0xc0,
         ]);
@@ -367,7 +367,7 @@ internal static class PremiumWheelProtocolTests
             0x91, 0x02, 0xc0,
         ]);
         Require(
-            PremiumHidWheelOutput.MatchesDescriptor(artura, x29Match) &&
+            PremiumHidWheelOutput.MatchesDescriptor(artura, arturaMatch) &&
                 !PremiumHidWheelOutput.MatchesDescriptor(artura, simosMatch) &&
                 PremiumHidWheelOutput.MatchesDescriptor(sl, simosMatch) &&
                 !PremiumHidWheelOutput.MatchesDescriptor(sl, new ReportDescriptor([
@@ -375,7 +375,7 @@ internal static class PremiumWheelProtocolTests
                     0x00, 0x26, 0xff, 0x00, 0x75, 0x08, 0x95, 0x3f, 0x09, 0x02,
                     0x91, 0x02, 0xc0,
                 ])) &&
-                !PremiumHidWheelOutput.MatchesDescriptor(lmx, x29Match),
+                !PremiumHidWheelOutput.MatchesDescriptor(lmx, arturaMatch),
             "Discovery must match report direction, ID and exact length"
         );
 
