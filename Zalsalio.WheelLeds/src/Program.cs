@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 
 namespace Zalsalio.WheelLeds;

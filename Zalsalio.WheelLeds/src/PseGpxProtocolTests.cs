@@ -1,4 +1,3 @@
-using System.Text.Json;
 using HidSharp.Reports;
 
 namespace Zalsalio.WheelLeds;

@@ -1,16 +1,3 @@
-using System;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
-using System.IO.MemoryMappedFiles;
-using System.IO.Ports;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using HidSharp;
-using Zalsalio.DeviceNative;
-using Microsoft.Win32;
-
 namespace Zalsalio.WheelLeds
 {
     /// <summary>
