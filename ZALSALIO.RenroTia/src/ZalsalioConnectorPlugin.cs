@@ -176,8 +176,8 @@ namespace ZALSALIO.RenroTia
                         }
 
                         string body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                        IDictionary<string, object> value;
-                        string documentJson = ZalsalioConnectorDocument.Read(body, out value);
+                        IDictionary<string, object> document;
+                        string documentJson = ZalsalioConnectorDocument.Read(body, out document);
                         // An unchanged document is not republished; the comparison uses the
                         // re-serialized form, so formatting differences in the response body do
                         // not count as changes.
@@ -201,7 +201,7 @@ namespace ZALSALIO.RenroTia
                                 return;
                             }
                             lastDocument = documentJson;
-                            dashboards = ReadDashboards(value);
+                            dashboards = ReadDashboards(document);
                             status = "Connected";
                         }
                     }
