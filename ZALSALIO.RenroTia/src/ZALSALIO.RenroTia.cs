@@ -83,7 +83,7 @@ namespace ZALSALIO.RenroTia
         /// </summary>
         private static readonly Lazy<string> RuntimeBuildId = new Lazy<string>(() =>
         {
-            string runtimeIndex = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Web", "ZALSALIORenroTiaDashboard", "index.html");
+            string runtimeIndex = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Web", ZalsalioProductIdentity.DashboardWebDirectoryName, "index.html");
             try
             {
                 using (SHA256 hash = SHA256.Create())
@@ -149,7 +149,7 @@ namespace ZALSALIO.RenroTia
                         {
                             string mirrors = MirroringKey(mirrorHorizontal, mirrorVertical);
                             string mirrorSuffix = mirrors.Length == 0 ? String.Empty : " [mirror-" + mirrors + "]";
-                            string wrapperDirectory = Path.Combine(root, "ZALSALIO RenroTia - " + canvas.Slug + mirrorSuffix);
+                            string wrapperDirectory = Path.Combine(root, ZalsalioProductIdentity.WrapperDirectoryPrefix + canvas.Slug + mirrorSuffix);
                             // Full paths are compared case-insensitively, so that a directory
                             // differing only in case from the enumerated one still counts as
                             // active and is not removed.
@@ -222,7 +222,7 @@ namespace ZALSALIO.RenroTia
             // equal to canvasId. Its mirroring file must also equal the requested key, and a
             // missing mirroring file counts as "". Taking two files is enough to tell one match
             // from several.
-            string[] dashboards = Directory.GetDirectories(root, "ZALSALIO RenroTia - *")
+            string[] dashboards = Directory.GetDirectories(root, ZalsalioProductIdentity.WrapperDirectoryPrefix + "*")
                 .Where(directory => File.Exists(Path.Combine(directory, ManagedMarkerName)) &&
                     File.Exists(Path.Combine(directory, ".zalsalio-canvas-id")) &&
                     File.ReadAllText(Path.Combine(directory, ".zalsalio-canvas-id")).Trim() == canvasId &&
@@ -391,7 +391,7 @@ namespace ZALSALIO.RenroTia
             // The assembly version and runtime hash change the address whenever the plugin or the
             // bundled runtime changes. If the runtime hash is unavailable, the runtime parameter
             // is left empty.
-            return "/ZALSALIORenroTiaDashboard/index.html?target=" + Uri.EscapeDataString(canvas.Slug) +
+            return "/" + ZalsalioProductIdentity.DashboardWebDirectoryName + "/index.html?target=" + Uri.EscapeDataString(canvas.Slug) +
                 "&version=" + typeof(ZalsalioDashboardWrapperPublisher).Assembly.GetName().Version +
                 "&runtime=" + RuntimeBuildId.Value;
         }
@@ -450,7 +450,7 @@ namespace ZALSALIO.RenroTia
         /// </summary>
         private static void RemoveRetiredWrappers(string dashboardRoot, ISet<string> activeDirectories)
         {
-            foreach (string directory in Directory.GetDirectories(dashboardRoot, "ZALSALIO RenroTia - *"))
+            foreach (string directory in Directory.GetDirectories(dashboardRoot, ZalsalioProductIdentity.WrapperDirectoryPrefix + "*"))
             {
                 string fullPath = Path.GetFullPath(directory);
                 // A current directory that has no active entry is removed even if it belongs to a

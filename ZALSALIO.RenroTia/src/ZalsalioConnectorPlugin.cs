@@ -63,7 +63,7 @@ namespace ZALSALIO.RenroTia
 
         public PluginManager PluginManager { get; set; }
         public ImageSource PictureIcon { get { return MenuIcon; } }
-        public string LeftMenuTitle { get { return "ZALSALIO RenroTia"; } }
+        public string LeftMenuTitle { get { return ZalsalioProductIdentity.ProductName; } }
 
         /// <summary>
         /// Tolerates any missing or mistyped part of the document: a missing suite or canvases
@@ -257,7 +257,7 @@ namespace ZALSALIO.RenroTia
             }
             titleRow.Children.Add(new TextBlock
             {
-                Text = "ZALSALIO RenroTia",
+                Text = ZalsalioProductIdentity.ProductName,
                 FontSize = 24,
                 VerticalAlignment = VerticalAlignment.Center
             });

@@ -47,16 +47,16 @@ namespace ZALSALIO.RenroTia
             if (dashParameters == null) return false;
             string templateDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DashTemplates");
             if (!Directory.Exists(templateDirectory)) return false;
-            string mainWrapperFile = Path.Combine(templateDirectory, "ZALSALIO RenroTia", "ZALSALIO RenroTia.djson");
+            string mainWrapperFile = Path.Combine(templateDirectory, ZalsalioProductIdentity.ProductName, ZalsalioProductIdentity.ProductName + ".djson");
             // Only folders marked by the managed-wrapper file are touched, so user folders that
             // merely share the name prefix keep their render mode.
-            IEnumerable<string> managedWrappers = Directory.GetDirectories(templateDirectory, "ZALSALIO RenroTia - *")
+            IEnumerable<string> managedWrappers = Directory.GetDirectories(templateDirectory, ZalsalioProductIdentity.WrapperDirectoryPrefix + "*")
                 .Where(
                     directory => File.Exists(Path.Combine(directory, ".zalsalio-managed-wrapper")))
                 .Select(Path.GetFileName);
             if (File.Exists(mainWrapperFile))
             {
-                managedWrappers = new[] { "ZALSALIO RenroTia" }.Concat(managedWrappers);
+                managedWrappers = new[] { ZalsalioProductIdentity.ProductName }.Concat(managedWrappers);
             }
 
             bool changed = false;

@@ -81,7 +81,7 @@ namespace ZALSALIO.RenroTia
         // The token must be exactly 64 lowercase hex characters; anything else skips the poll
         // silently.
         var token = File.ReadAllText(file).Trim(); if (!Regex.IsMatch(token, "\\A[a-f0-9]{64}\\z")) return;
-        using (var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, "http://127.0.0.1:38529/zalsalio-renrotia/v1/connector/displays")) { request.Headers.Add("x-zalsalio-connector-token", token); request.Content = new System.Net.Http.StringContent(payload, Encoding.UTF8, "application/json"); using (var response = ZalsalioVerifiedHostClient.SendAsync(request, 65536).GetAwaiter().GetResult()) {
+        using (var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, ZalsalioProductIdentity.BridgeOrigin + "/zalsalio-renrotia/v1/connector/displays")) { request.Headers.Add("x-zalsalio-connector-token", token); request.Content = new System.Net.Http.StringContent(payload, Encoding.UTF8, "application/json"); using (var response = ZalsalioVerifiedHostClient.SendAsync(request, 65536).GetAwaiter().GetResult()) {
         if (!response.IsSuccessStatusCode) return;
         var reply = new JavaScriptSerializer { MaxJsonLength = 65536 }.Deserialize<Reply>(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
         var replyNow = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
