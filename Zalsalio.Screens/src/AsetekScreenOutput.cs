@@ -49,20 +49,20 @@ internal sealed class AsetekScreenOutput(RaceHubProducer producer, ScreenModel m
 	{
 		// Runs the caller's check before any write access to the shared mapping.
 		check();
-		MemoryMappedFile memoryMappedFile = MemoryMappedFile.OpenExisting("Local\\RaceHubXSimHub", MemoryMappedFileRights.ReadWrite);
+		MemoryMappedFile file = MemoryMappedFile.OpenExisting("Local\\RaceHubXSimHub", MemoryMappedFileRights.ReadWrite);
 		MemoryMappedViewAccessor accessor;
 		// If the view cannot be created, the file is disposed here, since the producer owns it
 		// only once constructed.
 		try
 		{
-			accessor = memoryMappedFile.CreateViewAccessor(0L, 0L, MemoryMappedFileAccess.ReadWrite);
+			accessor = file.CreateViewAccessor(0L, 0L, MemoryMappedFileAccess.ReadWrite);
 		}
 		catch
 		{
-			memoryMappedFile.Dispose();
+			file.Dispose();
 			throw;
 		}
-		RaceHubProducer producer = new(memoryMappedFile, accessor, RaceHubComponent.Display, expected, "Local\\RenroTiaRaceHub");
+		RaceHubProducer producer = new(file, accessor, RaceHubComponent.Display, expected, "Local\\RenroTiaRaceHub");
 		return new AsetekScreenOutput(producer, model, check);
 	}
 

@@ -4,14 +4,14 @@ namespace Zalsalio.Screens;
 
 internal static class ConspitScreenProtocol
 {
-	internal static (int X, int Y, string Revision) Identify(IScreenUsb usb)
+	internal static (int Width, int Height, string Serial) Identify(IScreenUsb usb)
 	{
-		// The first two little-endian words of the reply must be 480 then 854; the returned X and
-		// Y hold them in swapped order.
+		// The first two little-endian words of the reply must be 480 then 854; the returned Width and
+		// Height hold them in swapped order.
 		byte[] reply = usb.Control(0, 0, new byte[7], true);
 		if ((int)BinaryPrimitives.ReadUInt16LittleEndian(reply) != 480 || (int)BinaryPrimitives.ReadUInt16LittleEndian(reply.AsSpan(2)) != 854)
 			throw new ScreenFailure("This Conspit screen size is not supported. Send a device report before enabling output.");
-		return (X: 854, Y: 480, Revision: "");
+		return (Width: 854, Height: 480, Serial: "");
 	}
 
 	private static byte[] Command(byte kind, uint value)

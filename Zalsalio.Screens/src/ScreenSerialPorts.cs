@@ -92,10 +92,10 @@ internal static class ScreenSerialPorts
                 // own entry, so one port can appear more than once.
                 for (int depth = 0; depth < 8; depth++)
                 {
-                    StringBuilder devices = new(512);
-                    if (CM_Get_Device_ID(node, devices, (uint)devices.Capacity, 0) != 0) break;
+                    StringBuilder deviceId = new(512);
+                    if (CM_Get_Device_ID(node, deviceId, (uint)deviceId.Capacity, 0) != 0) break;
                     // Upper-casing lets the ordinal prefix check match IDs in any case.
-                    string value = devices.ToString().ToUpperInvariant();
+                    string value = deviceId.ToString().ToUpperInvariant();
                     if (value.StartsWith("USB\\VID_", StringComparison.Ordinal)) found.Add(
                         new(name, value));
                     if (CM_Get_Parent(out node, node, 0) != 0) break;
