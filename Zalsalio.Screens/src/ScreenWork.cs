@@ -119,7 +119,7 @@ internal static class ScreenWork
     /// Takes back a Turbo setting whose marker could not be written. Only a change between 0 and 1
     /// is stored, so the setting before it is the other one.
     /// </summary>
-    internal static void TurboChanged(ScreenSession session, byte turbo, int modeId, bool hadTurbo, byte? previous)
+    internal static void RevertTurbo(ScreenSession session, byte turbo, int modeId, bool hadTurbo, byte? previous)
     {
         session.TurboMode = (byte)(turbo ^ 1);
         session.TurboStored = hadTurbo;

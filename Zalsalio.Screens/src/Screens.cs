@@ -701,7 +701,7 @@ static class Program
                             }
                             catch
                             {
-                                ScreenWork.TurboChanged(session, message.Byte, last?.ModeId ?? 0, hadTurbo,
+                                ScreenWork.RevertTurbo(session, message.Byte, last?.ModeId ?? 0, hadTurbo,
                                     previous?.Pixels[session.CurrentMode]);
                                 TurboMark.Delete(session.TurboMarkPath);
                                 session.TurboMarkPath = null;
