@@ -18,7 +18,7 @@ internal sealed class AsetekScreenOutput(RaceHubProducer producer, ScreenModel m
 	{
 		// SingleOrDefault throws if more than one model uses this protocol, and gives null when
 		// none does.
-		ScreenModel model = models.SingleOrDefault((ScreenModel m) => m.Match.Protocol == "asetek-racehub");
+		ScreenModel model = models.SingleOrDefault(m => m.Match.Protocol == "asetek-racehub");
 		// Named maps exist only on Windows, so no RaceHub screen is found elsewhere.
 		if (model is null || !OperatingSystem.IsWindows())
 			return [];
@@ -32,7 +32,7 @@ internal sealed class AsetekScreenOutput(RaceHubProducer producer, ScreenModel m
 			if (!snapshot.Identity.HasDisplay || snapshot.DisplayWidth != model.Width || snapshot.DisplayHeight != model.Height)
 				return [];
 			RaceHubIdentity identity = snapshot.Identity;
-			return [new ScreenCandidate(ScreenModels.DeviceId($"asetek-racehub:{identity.DeviceClass}:{identity.Manufacturer}:{identity.WheelType}:display"), model, (Action check) => Open(model, snapshot, check))];
+			return [new ScreenCandidate(ScreenModels.DeviceId($"asetek-racehub:{identity.DeviceClass}:{identity.Manufacturer}:{identity.WheelType}:display"), model, check => Open(model, snapshot, check))];
 		}
 		catch (FileNotFoundException)
 		{

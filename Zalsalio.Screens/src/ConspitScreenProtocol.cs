@@ -9,7 +9,7 @@ internal static class ConspitScreenProtocol
 		// The first two little-endian words of the reply must be 480 then 854; the returned Width and
 		// Height hold them in swapped order.
 		byte[] reply = usb.Control(0, 0, new byte[7], true);
-		if ((int)BinaryPrimitives.ReadUInt16LittleEndian(reply) != 480 || (int)BinaryPrimitives.ReadUInt16LittleEndian(reply.AsSpan(2)) != 854)
+		if (BinaryPrimitives.ReadUInt16LittleEndian(reply) != 480 || BinaryPrimitives.ReadUInt16LittleEndian(reply.AsSpan(2)) != 854)
 			throw new ScreenFailure("This Conspit screen size is not supported. Send a device report before enabling output.");
 		return (Width: 854, Height: 480, Serial: "");
 	}
@@ -27,7 +27,7 @@ internal static class ConspitScreenProtocol
 	internal static void Backlight(IScreenUsb usb, byte brightness)
 	{
 		// Scales 0–255 to 0–100 with integer division: 128 becomes 50.
-		usb.Control(176, 0, Command(4, (uint)((int)brightness * 100) / 255u), false);
+		usb.Control(176, 0, Command(4, (uint)(brightness * 100) / 255u), false);
 	}
 
 	internal static void Frame(IScreenUsb usb, byte[] pixels)

@@ -34,7 +34,7 @@ internal sealed class UsbScreenOutput : IScreenOutput {
 				// Bytes 26 to 35 of the 64-byte reply hold the serial; all zero or all 0xFF is
 				// refused.
 				if (serial.SequenceEqual(new byte[10]) || serial.ToArray().All(b => b == 0xff)) throw new ScreenFailure("The USB screen has no usable serial number.");
-				return ((int)BinaryPrimitives.ReadUInt16LittleEndian(reply.AsSpan(20)), (int)BinaryPrimitives.ReadUInt16LittleEndian(reply.AsSpan(22)), Convert.ToHexString(serial));
+				return (BinaryPrimitives.ReadUInt16LittleEndian(reply.AsSpan(20)), BinaryPrimitives.ReadUInt16LittleEndian(reply.AsSpan(22)), Convert.ToHexString(serial));
 			}
 			byte[] command = new byte[16];
 			command[0] = 0xcd;
@@ -45,7 +45,7 @@ internal sealed class UsbScreenOutput : IScreenOutput {
 			byte[] info = usb.Read(0x81, 5);
 			ScreenPackets.CheckAxStatus(usb.Read(0x81, 13));
 			if (info[4] != 0x02) throw new ScreenFailure("This AX206 screen does not report the supported pixel format.");
-			return ((int)BinaryPrimitives.ReadUInt16LittleEndian(info), (int)BinaryPrimitives.ReadUInt16LittleEndian(info.AsSpan(2)), "");
+			return (BinaryPrimitives.ReadUInt16LittleEndian(info), BinaryPrimitives.ReadUInt16LittleEndian(info.AsSpan(2)), "");
 		}
 	public bool Started { get; private set; }
 	/// <summary>
