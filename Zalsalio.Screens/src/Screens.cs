@@ -448,15 +448,14 @@ static class Program
 
     static void ConfigureLibraries()
     {
-        System.Reflection.Assembly assembly = typeof(Program).Assembly;
         // Names other than the two libusb libraries resolve to zero, which leaves them to the
         // runtime's default loading.
-        global::System.Runtime.InteropServices.NativeLibrary.SetDllImportResolver(assembly, (name, _, _) => name switch
+        NativeLibrary.SetDllImportResolver(typeof(Program).Assembly, (name, _, _) => name switch
         {
             "libusb-1.0" => UsbLibraryPath(),
             "libusb0" => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "libusb0.dll"),
             _ => null
-        } is { } path ? global::System.Runtime.InteropServices.NativeLibrary.Load(path) : global::System.IntPtr.Zero);
+        } is { } path ? NativeLibrary.Load(path) : IntPtr.Zero);
     }
 
     static string UsbLibraryPath()
@@ -563,11 +562,10 @@ static class Program
             Action check = StopChecker.Start(input,
                 () => Reply(new { type = "error", message = "The app stopped talking to the screen." }));
             using IScreenOutput output = selected.Open(check);
-            ScreenSession created = ScreenWork.Run(stateBytes <= int.MaxValue ? state : [], length, pixels,
+            session = ScreenWork.Run(stateBytes <= int.MaxValue ? state : [], length, pixels,
                 out bool signalWasLost, () => Reply(new { type = "restored" }), out bool durableIntent, check,
                 () => { if (output.Started) output.Clear(); },
                 () => { if (output.Started) output.Off(); });
-            session = created;
             if (args[0] == "--start" && ScreenTelemetry.Sample(out string? telemetryJson, ScreenWork.WatchedRules(session),
                     ScreenWork.WatchedInputDevices(session)))
             {
