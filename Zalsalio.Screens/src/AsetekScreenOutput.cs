@@ -6,12 +6,6 @@ namespace Zalsalio.Screens;
 
 internal sealed class AsetekScreenOutput(RaceHubProducer producer, ScreenModel model, Action check) : IScreenOutput
 {
-	private RaceHubProducer _producer = producer;
-
-	private ScreenModel _model = model;
-
-	private Action _check = check;
-
 	public bool Started { get; private set; }
 
 	internal static IEnumerable<ScreenCandidate> Discover(ScreenModel[] models)
@@ -24,7 +18,7 @@ internal sealed class AsetekScreenOutput(RaceHubProducer producer, ScreenModel m
 			return [];
 		try
 		{
-			using MemoryMappedFile file = MemoryMappedFile.OpenExisting("Local\\RaceHubXSimHub", MemoryMappedFileRights.Read);
+			using MemoryMappedFile file = MemoryMappedFile.OpenExisting(RaceHubSnapshot.MapName, MemoryMappedFileRights.Read);
 			using MemoryMappedViewAccessor accessor = file.CreateViewAccessor(0L, 0L, MemoryMappedFileAccess.Read);
 			RaceHubSnapshot snapshot = RaceHubSnapshot.Read(accessor);
 			// The size the companion software reports must equal the model's size, or frames would
@@ -49,7 +43,7 @@ internal sealed class AsetekScreenOutput(RaceHubProducer producer, ScreenModel m
 	{
 		// Runs the caller's check before any write access to the shared mapping.
 		check();
-		MemoryMappedFile file = MemoryMappedFile.OpenExisting("Local\\RaceHubXSimHub", MemoryMappedFileRights.ReadWrite);
+		MemoryMappedFile file = MemoryMappedFile.OpenExisting(RaceHubSnapshot.MapName, MemoryMappedFileRights.ReadWrite);
 		MemoryMappedViewAccessor accessor;
 		// If the view cannot be created, the file is disposed here, since the producer owns it
 		// only once constructed.
@@ -68,7 +62,7 @@ internal sealed class AsetekScreenOutput(RaceHubProducer producer, ScreenModel m
 
 	public void Begin()
 	{
-		_check();
+		check();
 		Started = true;
 	}
 
@@ -99,15 +93,15 @@ internal sealed class AsetekScreenOutput(RaceHubProducer producer, ScreenModel m
 
 	public void Frame(byte[] pixels)
 	{
-		_check();
-		ScreenModels.CheckFrame(_model, pixels);
-		_producer.WriteDisplay(EncodeBgra(pixels));
+		check();
+		ScreenModels.CheckFrame(model, pixels);
+		producer.WriteDisplay(EncodeBgra(pixels));
 	}
 
 	public void Clear()
 	{
 		// Twice the model's frame size, matching the length EncodeBgra produces.
-		_producer.WriteDisplay(new byte[_model.FrameBytes * 2]);
+		producer.WriteDisplay(new byte[model.FrameBytes * 2]);
 	}
 
 	public void Off()
@@ -116,6 +110,6 @@ internal sealed class AsetekScreenOutput(RaceHubProducer producer, ScreenModel m
 
 	public void Dispose()
 	{
-		_producer.Dispose();
+		producer.Dispose();
 	}
 }
