@@ -32,7 +32,7 @@ internal static class RaceHubScreenTests
     // is deleted when this test's own map closes.
     var path = Path.GetTempFileName();
     // Two BGRA screen buffers, then the header and two LED and two rev buffers.
-    const long mappedBytes = 800L * 480 * 4 * 2 + 120 + 60 * 2 + 24 * 2;
+    const long mappedBytes = 800L * 480 * 4 * 2 + RaceHubSnapshot.HeaderBytes + 60 * 2 + 24 * 2;
     MemoryMappedFile Map(FileOptions options) => MemoryMappedFile.CreateFromFile(new FileStream(path, FileMode.Open,
         FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete, 4096, options), null, mappedBytes,
         MemoryMappedFileAccess.ReadWrite, HandleInheritability.None, false);
@@ -118,12 +118,12 @@ internal static class RaceHubScreenTests
     // publishedSnapshot was read before the rejected write, so this shows that write left the
     // buffers and byte 112 untouched.
     check(changedWheelRejected && accessor.ReadByte(publishedSnapshot.Addresses[2 + displayClearedBuffer]) == 17 &&
-        accessor.ReadByte(112) == 1,
+        accessor.ReadByte(RaceHubSnapshot.PresentOffset) == 1,
         "Changed wheel rejects frames and releases its lease without altering the replacement wheel payload or presence");
     // Reset the header, then set byte 112 while this test holds no lease, so a producer is marked
     // present that Open did not create.
     accessor.WriteArray(0, header, 0, header.Length);
-    accessor.Write(112, (byte)1);
+    accessor.Write(RaceHubSnapshot.PresentOffset, (byte)1);
 
     var externalOwnerRejected = false;
     try { using var rejected = Open(RaceHubComponent.Display); }
@@ -149,7 +149,7 @@ internal static class RaceHubScreenTests
   /// </summary>
   private static byte[] Header()
   {
-    var bytes = new byte[120];
+    var bytes = new byte[RaceHubSnapshot.HeaderBytes];
     void Int(int offset, int value) => BinaryPrimitives.WriteInt32LittleEndian(bytes.AsSpan(offset), value);
     Int(4, 800);
     Int(8, 480);
@@ -157,7 +157,7 @@ internal static class RaceHubScreenTests
     Int(16, 6);
     Int(20, 2);
     bytes[32] = 1;
-    var address = 120L;
+    long address = RaceHubSnapshot.HeaderBytes;
     for (int index = 0; index < 6; index++)
     {
       // Two display buffers of 1536000 bytes come first, then two 60-byte LED and two 24-byte rev
