@@ -489,8 +489,6 @@ static class Program
             Reply(new { type = "busy" });
             return 0;
         }
-        // This is never cleared, so the marker is always released on exit.
-        bool held = true;
         Exception? failure = null;
         LibUsbScreens? usb = null;
         ScreenCandidate? selected = null;
@@ -778,7 +776,7 @@ static class Program
             try { if (session?.ActiveProcess != null) await session.ActiveProcess.Task; }
             catch { }
             usb?.Dispose();
-            if (held) instance.Dispose();
+            instance.Dispose();
         }
         Reply(new { type = "error", message = failure?.Message ?? "This screen did not respond. Unplug its data cable and reconnect it to power." });
         return 1;
