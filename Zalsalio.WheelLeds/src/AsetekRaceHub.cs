@@ -166,10 +166,10 @@ internal sealed class AsetekRaceHubOutput : IWheelOutput
 
 internal static class AsetekRaceHubProtocol
 {
-    internal const string MapName = "Local\\RaceHubXSimHub";
-    internal const int HeaderBytes = 120;
-    internal const int PresentOffset = 112;
-    internal const int SequenceOffset = 116;
+    internal const string MapName = RaceHubSnapshot.MapName;
+    internal const int HeaderBytes = RaceHubSnapshot.HeaderBytes;
+    internal const int PresentOffset = RaceHubSnapshot.PresentOffset;
+    internal const int SequenceOffset = RaceHubSnapshot.SequenceOffset;
 
     internal static RaceHubSnapshot ReadHeader(byte[] bytes, long capacity)
     {
