@@ -31,7 +31,7 @@ internal static class RaceHubScreenTests
     // Named maps exist only on Windows, so every producer maps one shared temp file instead; it
     // is deleted when this test's own map closes.
     var path = Path.GetTempFileName();
-    // Two BGRA screen buffers, then the header and two LED and two rev buffers.
+    // The header, then two BGRA screen buffers, two LED and two rev buffers.
     const long mappedBytes = 800L * 480 * 4 * 2 + RaceHubSnapshot.HeaderBytes + 60 * 2 + 24 * 2;
     MemoryMappedFile Map(FileOptions options) => MemoryMappedFile.CreateFromFile(new FileStream(path, FileMode.Open,
         FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete, 4096, options), null, mappedBytes,
